@@ -83,9 +83,9 @@ public static class LanBeacon
         {
             try
             {
-                // Sent to the limited broadcast address so every host on the segment can receive
-                // it; send errors are ignored and the send repeats after 2 s.
-                await _sock!.SendAsync(payload, payload.Length, "255.255.255.255", BeaconPort).ConfigureAwait(false);
+                // Sent to BeaconAddress (by default the limited broadcast address, so every host on
+                // the segment can receive it); send errors are ignored and the send repeats after 2 s.
+                await _sock!.SendAsync(payload, payload.Length, AppConfig.Current.BeaconAddress, BeaconPort).ConfigureAwait(false);
             }
             catch { }
             try { await Task.Delay(2000, ct).ConfigureAwait(false); } catch { break; }

@@ -195,9 +195,9 @@ public sealed class LiverecReceiver : IDisposable
         {
             _listener.Prefixes.Clear();
             var lan = FirstLanIp();
-            if (lan != null) { try { _listener.Prefixes.Add($"http://{lan}:{port}/"); } catch { } }
+            if (lan != null && OperatingSystem.IsWindows()) { try { _listener.Prefixes.Add($"http://{lan}:{port}/"); } catch { } }
             try { _listener.Prefixes.Add($"http://*:{port}/"); } catch { }
-            try { _listener.Prefixes.Add($"http://127.0.0.1:{port}/"); } catch { }
+            if (OperatingSystem.IsWindows()) { try { _listener.Prefixes.Add($"http://127.0.0.1:{port}/"); } catch { } }
             _listener.Start();
             added.AddRange(_listener.Prefixes);
             Log($"[recv] 收片服务已启动 端口={port} 前缀=[{string.Join(",", added)}]");
