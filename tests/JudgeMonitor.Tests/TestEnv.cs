@@ -34,8 +34,20 @@ public sealed class TestEnv : IDisposable
         return port;
     }
 
+    /// Starts stubs/CloudServer in-process on a free loopback port; its store lies below Dir.
+    public async Task<string> StartStandInAsync(params string[] args)
+    {
+        string url = "http://127.0.0.1:" + FreePort();
+        _standIn = CloudServer.StandIn.Build(["--urls", url, "--Store", Path.Combine(Dir, "store"), .. args]);
+        await _standIn.StartAsync();
+        return url;
+    }
+
+    private Microsoft.AspNetCore.Builder.WebApplication? _standIn;
+
     public void Dispose()
     {
+        _standIn?.StopAsync().Wait();
         try { Directory.Delete(Dir, true); } catch { }
     }
 }
