@@ -17,13 +17,6 @@ public sealed class MatchServerTests : IDisposable
         _env.Cfg.Court = "1";
     }
 
-    private static Dictionary<string, string> Mid(string mid, params (string k, string v)[] more)
-    {
-        var d = new Dictionary<string, string> { ["mid"] = mid };
-        foreach (var (k, v) in more) d[k] = v;
-        return d;
-    }
-
     [Fact]
     public async Task Load_List_Matchup()
     {
@@ -89,21 +82,21 @@ public sealed class MatchServerTests : IDisposable
     {
         await Start();
         Assert.False((await RefereeService.ScoreAsync("1003", "left")).ok);   // pending
-        var st = await RefereeService.PostStateAsync("/state", Mid("1003", ("status", "ongoing"), ("server_id", "p21")));
+        var st = await RefereeService.PostStateAsync("/state", TestEnv.Mid("1003", ("status", "ongoing"), ("server_id", "p21")));
         Assert.True(st.Ok);
         Assert.Equal(("ongoing", "right"), (st.Snapshot!.Status, st.Snapshot.ServerSide));
-        var bad = await RefereeService.PostStateAsync("/state", Mid("999", ("status", "ongoing")));
+        var bad = await RefereeService.PostStateAsync("/state", TestEnv.Mid("999", ("status", "ongoing")));
         Assert.Equal((false, false), (bad.Ok, bad.Net));
         Assert.NotEqual("", bad.Error);
 
-        Assert.False((await RefereeService.PostStateAsync("/withdraw", Mid("1003"))).Ok);
-        Assert.False((await RefereeService.PostStateAsync("/highlight", Mid("1003"))).Ok);
+        Assert.False((await RefereeService.PostStateAsync("/withdraw", TestEnv.Mid("1003"))).Ok);
+        Assert.False((await RefereeService.PostStateAsync("/highlight", TestEnv.Mid("1003"))).Ok);
         await RefereeService.ScoreAsync("1003", "left");
         await RefereeService.ScoreAsync("1003", "left");
         await RefereeService.ScoreAsync("1003", "right");
-        Assert.Equal(1, (await RefereeService.PostStateAsync("/highlight", Mid("1003"))).HlCount);
+        Assert.Equal(1, (await RefereeService.PostStateAsync("/highlight", TestEnv.Mid("1003"))).HlCount);
 
-        var sw = await RefereeService.PostStateAsync("/swap", Mid("1003"));
+        var sw = await RefereeService.PostStateAsync("/swap", TestEnv.Mid("1003"));
         Assert.True(sw.Ok);
         var s = sw.Snapshot!;
         Assert.Equal((1, 2, "B", "A"), (s.ScoreLeft, s.ScoreRight, s.LeftTeam, s.RightTeam));
@@ -112,10 +105,10 @@ public sealed class MatchServerTests : IDisposable
         Assert.Equal(1, s.HighlightCount);
 
         // The right team's point, now on the left, is the one taken back.
-        var wd = await RefereeService.PostStateAsync("/withdraw", Mid("1003"));
+        var wd = await RefereeService.PostStateAsync("/withdraw", TestEnv.Mid("1003"));
         Assert.Equal((0, 2), (wd.Snapshot!.ScoreLeft, wd.Snapshot.ScoreRight));
 
-        Assert.False((await RefereeService.PostStateAsync("/swap", Mid("1001"))).Ok);   // done
+        Assert.False((await RefereeService.PostStateAsync("/swap", TestEnv.Mid("1001"))).Ok);   // done
     }
 
     [Fact]

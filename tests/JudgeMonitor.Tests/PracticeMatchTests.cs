@@ -13,13 +13,6 @@ public sealed class PracticeMatchTests : IDisposable
 
     public void Dispose() => _env.Dispose();
 
-    private static Dictionary<string, string> Mid(string mid, params (string k, string v)[] more)
-    {
-        var d = new Dictionary<string, string> { ["mid"] = mid };
-        foreach (var (k, v) in more) d[k] = v;
-        return d;
-    }
-
     /// Writes a one-game practice file with a short target, so the end rules are reached quickly.
     private static void WriteShortMatch(bool winBy2, string status = "ongoing")
     {
@@ -71,7 +64,7 @@ public sealed class PracticeMatchTests : IDisposable
         Assert.False(more.net);
         Assert.NotEqual("", more.error);
 
-        var wd = await RefereeService.PostStateAsync("/withdraw", Mid("G1"));
+        var wd = await RefereeService.PostStateAsync("/withdraw", TestEnv.Mid("G1"));
         Assert.True(wd.Ok);
         Assert.Equal("ongoing", wd.Snapshot!.Status);
         Assert.Equal(2, wd.Snapshot.ScoreLeft);
@@ -98,7 +91,7 @@ public sealed class PracticeMatchTests : IDisposable
         Assert.False(r.ok);
         Assert.Contains("未开始", r.error);
 
-        var st = await RefereeService.PostStateAsync("/state", Mid("G1", ("status", "ongoing"), ("server_id", "p1")));
+        var st = await RefereeService.PostStateAsync("/state", TestEnv.Mid("G1", ("status", "ongoing"), ("server_id", "p1")));
         Assert.True(st.Ok);
         Assert.Equal("left", st.Snapshot!.ServerSide);
         Assert.True((await RefereeService.ScoreAsync("G1", "left")).ok);
@@ -112,7 +105,7 @@ public sealed class PracticeMatchTests : IDisposable
         await RefereeService.ScoreAsync("G1", "left");
         await RefereeService.ScoreAsync("G1", "right");
 
-        var sw = await RefereeService.PostStateAsync("/swap", Mid("G1"));
+        var sw = await RefereeService.PostStateAsync("/swap", TestEnv.Mid("G1"));
         Assert.True(sw.Ok);
         var s = sw.Snapshot!;
         Assert.Equal((1, 2), (s.ScoreLeft, s.ScoreRight));
@@ -122,7 +115,7 @@ public sealed class PracticeMatchTests : IDisposable
         Assert.Equal("left", s.ServerSide);
 
         // The last point was the right side's; after the swap it is undone on the left.
-        var wd = await RefereeService.PostStateAsync("/withdraw", Mid("G1"));
+        var wd = await RefereeService.PostStateAsync("/withdraw", TestEnv.Mid("G1"));
         Assert.Equal((0, 2), (wd.Snapshot!.ScoreLeft, wd.Snapshot.ScoreRight));
     }
 
@@ -130,16 +123,16 @@ public sealed class PracticeMatchTests : IDisposable
     public async Task Highlight_CountsOnlyAfterAPoint_AndDoneGamesRefuseSwap()
     {
         WriteShortMatch(winBy2: false);
-        var none = await RefereeService.PostStateAsync("/highlight", Mid("G1"));
+        var none = await RefereeService.PostStateAsync("/highlight", TestEnv.Mid("G1"));
         Assert.False(none.Ok);
 
         await RefereeService.ScoreAsync("G1", "right");
-        Assert.Equal(1, (await RefereeService.PostStateAsync("/highlight", Mid("G1"))).HlCount);
-        Assert.Equal(2, (await RefereeService.PostStateAsync("/highlight", Mid("G1"))).HlCount);
+        Assert.Equal(1, (await RefereeService.PostStateAsync("/highlight", TestEnv.Mid("G1"))).HlCount);
+        Assert.Equal(2, (await RefereeService.PostStateAsync("/highlight", TestEnv.Mid("G1"))).HlCount);
         Assert.Equal(2, (await RefereeService.LoadAsync())!.HighlightCount);
 
-        Assert.True((await RefereeService.PostStateAsync("/state", Mid("G1", ("status", "done")))).Ok);
-        Assert.False((await RefereeService.PostStateAsync("/swap", Mid("G1"))).Ok);
+        Assert.True((await RefereeService.PostStateAsync("/state", TestEnv.Mid("G1", ("status", "done")))).Ok);
+        Assert.False((await RefereeService.PostStateAsync("/swap", TestEnv.Mid("G1"))).Ok);
         Assert.False((await RefereeService.ScoreAsync("G1", "left")).ok);
     }
 }

@@ -25,6 +25,14 @@ public sealed class TestEnv : IDisposable
         Cfg.BeaconAddress = "127.0.0.1";
     }
 
+    /// A posted payload: mid and any other fields.
+    public static Dictionary<string, string> Mid(string mid, params (string k, string v)[] more)
+    {
+        var d = new Dictionary<string, string> { ["mid"] = mid };
+        foreach (var (k, v) in more) d[k] = v;
+        return d;
+    }
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
