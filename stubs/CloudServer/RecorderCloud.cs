@@ -12,13 +12,12 @@ public static class RecorderCloud
 {
     private const int KeepPerCam = 10;
 
-    private sealed class Room { public DateTime LastAt; public string Director = ""; }
-
     public static void Map(WebApplication app, string store, string key, int activeSec)
     {
         var gate = new object();
         var relay = new Dictionary<(int Court, int Cam), (int Seq, DateTime At)>();
-        var rooms = new Dictionary<string, Room>();
+        var rooms = new Dictionary<string, DateTime>();          // room → last upload
+        var directors = new Dictionary<string, string>();        // room → cam viewers follow
         var reports = new Dictionary<string, JsonElement>();
         (long Total, long Idle) cpuPrev = (0, 0);
 
@@ -89,11 +88,7 @@ public static class RecorderCloud
             var dir = Path.Combine(store, room, cam);
             Directory.CreateDirectory(dir);
             await using (var fs = File.Create(Path.Combine(dir, file))) await req.Body.CopyToAsync(fs);
-            lock (gate)
-            {
-                if (!rooms.TryGetValue(room, out var r)) rooms[room] = r = new Room();
-                r.LastAt = DateTime.Now;
-            }
+            lock (gate) rooms[room] = DateTime.Now;
             return new { ok = true };
         }
         app.MapPost("/live_seg", (HttpRequest req, string? token, string room, string cam, long idx) => Store(req, token, room, cam, idx + ".mp4"));
@@ -102,11 +97,7 @@ public static class RecorderCloud
         app.MapPost("/director", (string? token, string room, string cam) =>
         {
             if (token != key) return TokenFail();
-            lock (gate)
-            {
-                if (!rooms.TryGetValue(room, out var r)) rooms[room] = r = new Room { LastAt = DateTime.Now };
-                r.Director = cam;
-            }
+            lock (gate) directors[room] = cam;
             Console.WriteLine($"[director] {room} → {cam}");
             return new { ok = true };
         });
@@ -114,7 +105,7 @@ public static class RecorderCloud
         app.MapGet("/rooms", () =>
         {
             lock (gate)
-                return new { rooms = rooms.Select(r => new { room = r.Key, ended = false, age = Math.Round((DateTime.Now - r.Value.LastAt).TotalSeconds) }).ToList() };
+                return new { rooms = rooms.Select(r => new { room = r.Key, ended = false, age = Math.Round((DateTime.Now - r.Value).TotalSeconds) }).ToList() };
         });
 
         // ---- video list: the relay's active cams ----
