@@ -147,7 +147,7 @@ public static class MatchServer
 
         app.MapGet("/recorder/links", (string? mid) =>
         {
-            lock (data) return new { pending = links.Where(l => l.Mid.ToString() == mid).Select(l => new { id = l.Id, device_id = l.DeviceId }).ToList() };
+            lock (data) return new { pending = links.Where(l => l.Mid.ToString() == mid).Select(l => new { id = l.Id }).ToList() };
         });
 
         app.MapPost("/recorder/link/decide", (JsonElement body) =>
@@ -156,7 +156,7 @@ public static class MatchServer
             {
                 var id = Str(body, "id");
                 return links.RemoveAll(l => l.Id.ToString() == id) > 0
-                    ? Results.Json(new { ok = true, action = Str(body, "action") })
+                    ? Results.Json(new { ok = true })
                     : Results.Json(Fail("没有这条待确认记录"), statusCode: 404);
             }
         });

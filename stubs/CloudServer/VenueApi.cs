@@ -55,7 +55,7 @@ public static class VenueApi
 
         app.MapGet("/api/tournaments/discover", (int venue_id) => new
         {
-            items = data.Tournaments.Where(t => t.VenueId == venue_id).Select(t => new { access_code = t.Code, name = t.Name, status = t.Status }),
+            items = data.Tournaments.Where(t => t.VenueId == venue_id).Select(t => new { access_code = t.Code, name = t.Name }),
         });
 
         app.MapGet("/api/live/rooms/match-info", (string? code) =>
