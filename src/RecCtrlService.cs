@@ -34,7 +34,7 @@ namespace JudgeMonitor.Services
             Password = _cfg.RecCtrlPassword,
             Database = _cfg.RecCtrlDb,
             Port = 3306,
-            SslMode = MySqlSslMode.None,
+            SslMode = MySqlSslMode.Required,
             ConnectionTimeout = 8,
             DefaultCommandTimeout = 10
         }.ConnectionString;

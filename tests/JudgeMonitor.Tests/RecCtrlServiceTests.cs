@@ -23,7 +23,7 @@ public sealed class RecCtrlServiceTests : IDisposable
 
     private async Task<MySqlConnection> Open()
     {
-        var conn = new MySqlConnection("Server=127.0.0.1;Port=3306;User ID=judge;Password=judge;Database=judgemonitor_test;SslMode=None");
+        var conn = new MySqlConnection("Server=127.0.0.1;Port=3306;User ID=judge;Password=judge;Database=judgemonitor_test;SslMode=Required");
         await conn.OpenAsync();
         return conn;
     }
