@@ -269,14 +269,14 @@ public sealed class CloudRelayFetcher : IDisposable
         var bytes = await dlResp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
         Log("seg bytes=" + bytes.Length);
         if (bytes.Length == 0) return;
-        SaveSegment(key, court, cam, bytes);
-        // The seq is stored only after a non-empty download has gone through SaveSegment, so a
-        // failed request is tried again on the next tick.
+        if (SaveSegment(key, court, cam, bytes) == false) return;
+        // The seq is stored only after a non-empty download has been written by SaveSegment, so a
+        // failed request or write is tried again on the next tick.
         lock (_lock) { _lastSeq[key] = seq; }
         LastError = "";
     }
 
-    private void SaveSegment(string key, int court, int cam, byte[] data)
+    private bool SaveSegment(string key, int court, int cam, byte[] data)
     {
         try
         {
@@ -306,8 +306,9 @@ public sealed class CloudRelayFetcher : IDisposable
             // 通知订阅方新片段已落盘
             try { SegmentSaved?.Invoke(cam, file); } catch (Exception ex) { Log("[cloud] SegmentSaved 回调异常 " + ex.Message); }
             Log("[cloud] 拉片 court=" + court + " cam=" + cam + " " + data.Length + " bytes -> " + file);
+            return true;
         }
-        catch (Exception ex) { LastError = "写盘失败：" + ex.Message; Log("[cloud] 写盘失败 " + ex.Message); }
+        catch (Exception ex) { LastError = "写盘失败：" + ex.Message; Log("[cloud] 写盘失败 " + ex.Message); return false; }
     }
 
     /// <summary>

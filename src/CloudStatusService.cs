@@ -113,7 +113,7 @@ public sealed class CloudStatusService : IDisposable
             snap.Online = true;
             snap.Err = "";
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
             snap.Online = false;

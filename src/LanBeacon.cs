@@ -57,8 +57,9 @@ public static class LanBeacon
         }
         catch { _sock = null; return; }
         _cts = new CancellationTokenSource();
+        var ct = _cts.Token;
         Running = true;
-        _loop = Task.Run(() => LoopAsync(ip, _cts.Token));
+        _loop = Task.Run(() => LoopAsync(ip, ct));
     }
 
     public static void Stop()

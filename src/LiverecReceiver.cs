@@ -372,7 +372,7 @@ public sealed class LiverecReceiver : IDisposable
             string tag = $"c{court}_cam{cam}";
             string resKey = $"{court}:{cam}";
             bool busy = OwnedByOther(tag, dev);
-            if (!busy && _reserves.TryGetValue(resKey, out var r) && r.Until > DateTime.Now && r.Dev != dev) busy = true;
+            lock (_stateLock) { if (!busy && _reserves.TryGetValue(resKey, out var r) && r.Until > DateTime.Now && r.Dev != dev) busy = true; }
             if (busy) taken.Add(cam);
         }
         var free = new List<int>();
@@ -403,10 +403,9 @@ public sealed class LiverecReceiver : IDisposable
             foreach (var k in _owners.Where(o => o.Value == dev).Select(o => o.Key).ToList()) _owners.Remove(k);
             foreach (var k in _reserves.Where(r => r.Value.Dev == dev).Select(r => r.Key).ToList()) _reserves.Remove(k);
         }
-        bool busy; lock (_stateLock) { busy = OwnedByOther(tag, dev) || (_reserves.TryGetValue(resKey, out var r) && r.Until > DateTime.Now && r.Dev != dev); }
+        bool busy; lock (_stateLock) { busy = OwnedByOther(tag, dev) || (_reserves.TryGetValue(resKey, out var r) && r.Until > DateTime.Now && r.Dev != dev); if (!busy) _reserves[resKey] = (dev, DateTime.Now.AddSeconds(ReserveTtlSec)); }
         if (busy) { var free = FreeCams(court, dev); await WriteJsonAsync(ctx, 200, $"{{\"ok\":false,\"reason\":\"taken\",\"free\":{Arr(free)}}}").ConfigureAwait(false); return; }
 
-        lock (_stateLock) { _reserves[resKey] = (dev, DateTime.Now.AddSeconds(ReserveTtlSec)); }
         Touch(dev);
         await WriteJsonAsync(ctx, 200, "{\"ok\":true,\"cam\":" + cam + "}").ConfigureAwait(false);
     }
@@ -538,7 +537,7 @@ public sealed class LiverecReceiver : IDisposable
     private static string HandshakeUrl()
     {
         var lan = FirstLanIp();
-        return lan != null ? $"http://{lan}:{AppConfig.Current.LiverecPort}" : "127.0.0.1";
+        return $"http://{lan?.ToString() ?? "127.0.0.1"}:{AppConfig.Current.LiverecPort}";
     }
 
     private static IPAddress? FirstLanIp()

@@ -89,8 +89,8 @@ public static class LocalTestMatch
     {
         var f = Read();
         // Lists the newest match number first. ScoreA and ScoreB are the left and right scores, so
-        // after a swap they follow the sides. Winner is set only for done games, and a tie gives
-        // "".
+        // after a swap they follow the sides. Winner is the letter of the team on the higher side,
+        // set only for done games, and a tie gives "".
         return f.Games.OrderByDescending(g => g.MatchNo).Select(g => new MatchupRecord
         {
             Id = g.Id,
@@ -101,7 +101,7 @@ public static class LocalTestMatch
             ScoreB = g.ScoreRight,
             Status = g.Status,
             Winner = g.Status == "done"
-                ? (g.ScoreLeft > g.ScoreRight ? "A" : g.ScoreRight > g.ScoreLeft ? "B" : "")
+                ? (g.ScoreLeft > g.ScoreRight ? g.LeftTeam : g.ScoreRight > g.ScoreLeft ? g.RightTeam : "")
                 : ""
         }).ToList();
     }

@@ -185,7 +185,7 @@ namespace JudgeMonitor.Services
         }
 
         // ---- 后台循环 ----
-        private async void Loop()
+        private async Task Loop()
         {
             // The 500 ms TryTake timeout lets the loop recheck cancellation;
             // InvalidOperationException comes once CompleteAdding has been called and the queue is

@@ -305,8 +305,8 @@ namespace JudgeMonitor.Services
                         if (r.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.False) biz = false;
                         if (r.TryGetProperty("error", out var er)) err = ToStr(er);
                         // The game counts as ended when match_end is present with any value other
-                        // than null.
-                        matchEnd = r.TryGetProperty("match_end", out var me) && me.ValueKind != JsonValueKind.Null;
+                        // than null or false.
+                        matchEnd = r.TryGetProperty("match_end", out var me) && me.ValueKind is not (JsonValueKind.Null or JsonValueKind.False);
                     }
                 }
                 catch { /* 非预期响应则仅凭 HTTP 码 */ }
@@ -524,10 +524,12 @@ namespace JudgeMonitor.Services
                 snap.RightTeam = Str(root, "right_team");
                 snap.LeftTeamName  = Text(root, "left_team_name") ?? "";
                 snap.RightTeamName = Text(root, "right_team_name") ?? "";
-                // The left and A scores are the same value, taken from score_left first and then
-                // the A aliases. So a reply with only score_a 5 sets both to 5.
-                snap.ScoreA = snap.ScoreLeft = Num(root, "score_left", "score_a", "scoreA");
-                snap.ScoreB = snap.ScoreRight = Num(root, "score_right", "score_b", "scoreB");
+                // The left score is taken from score_left first and the A score from the A aliases
+                // first, each falling back to the other. So a reply with only score_a 5 sets both to 5.
+                snap.ScoreLeft = Num(root, "score_left", "score_a", "scoreA");
+                snap.ScoreA = Num(root, "score_a", "scoreA", "score_left");
+                snap.ScoreRight = Num(root, "score_right", "score_b", "scoreB");
+                snap.ScoreB = Num(root, "score_b", "scoreB", "score_right");
                 // A server object gives its id or player_id. Otherwise the flat server_id field is
                 // used.
                 snap.ServerId = root.TryGetProperty("server", out var s) && s.ValueKind == JsonValueKind.Object
@@ -731,10 +733,10 @@ namespace JudgeMonitor.Services
         }
         private static string? Team(JsonElement e, params string[] names)
         {
-            // When the named field is missing, the name is taken from teams.red, either as a plain
-            // string or from its name field.
+            // When the named field is missing, the name is taken from teams.red (team A) or
+            // teams.blue (team B), either as a plain string or from its name field.
             var s = Text(e, names); if (!string.IsNullOrWhiteSpace(s)) return s;
-            if (e.TryGetProperty("teams", out var t) && t.ValueKind == JsonValueKind.Object && t.TryGetProperty("red", out var r))
+            if (e.TryGetProperty("teams", out var t) && t.ValueKind == JsonValueKind.Object && t.TryGetProperty(names[0] == "team_b_name" ? "blue" : "red", out var r))
                 return r.ValueKind == JsonValueKind.String ? r.GetString() : (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("name", out var rn) ? rn.GetString() : null);
             return null;
         }

@@ -101,7 +101,7 @@ public sealed class TournamentService
                 if (!string.IsNullOrWhiteSpace(code)) list.Add(new MatchOption { Code = code, Name = Text(m, "name", "title", "tournament_name") });
             }
         }
-        catch { }
+        catch { return null; }
         return list;
     }
 
@@ -190,7 +190,7 @@ public sealed class TournamentService
                 list.Add(new GroupOption { Id = id, Name = Text(g, "name", "group_name"), Owner = Text(g, "owner", "owner_name", "owner_nickname") });
             }
         }
-        catch { }
+        catch { return null; }
         return list;
     }
 
@@ -217,13 +217,13 @@ public sealed class TournamentService
             foreach (JsonElement m in arr.EnumerateArray())
             {
                 string st = (Text(m, "status", "state") ?? "").ToLowerInvariant();
-                if (st.Contains("finish") || st.Contains("end") || st.Contains("complete") || st.Contains("结束") || st.Contains("完赛"))
+                if (st.Contains("finish") || st.StartsWith("end") || st.Contains("complete") || st.Contains("结束") || st.Contains("完赛"))
                     continue;
                 string code = Text(m, "access_code", "code", "match_code");
                 if (code != "") list.Add(new MatchOption { Code = code, Name = Text(m, "name", "title", "tournament_name") });
             }
         }
-        catch { }
+        catch { return null; }
         return list;
     }
 
@@ -269,7 +269,7 @@ public sealed class TournamentService
     public static async Task<bool> VerifyPasswordAsync(string code, string pwd)
     {
         if (string.IsNullOrWhiteSpace(pwd)) return true;
-        string? json = await GetAsync(Api() + "/api/tournaments/by-code/" + Uri.EscapeDataString(code.Trim()));
+        string? json = await GetAsync(Api() + "/api/tournaments/by-code/" + Uri.EscapeDataString(code.Trim()), logBody: false);
         if (string.IsNullOrWhiteSpace(json)) return true;   // 拿不到比赛信息就不拦
         try
         {
@@ -317,8 +317,8 @@ public sealed class TournamentService
         catch { }
     }
 
-    // 通用 GET：有 AppConfig.Token 时附带 Bearer 登录态；失败返回 null。
-    private static async Task<string?> GetAsync(string url)
+    // 通用 GET：有 AppConfig.Token 时附带 Bearer 登录态；失败返回 null。logBody=false 时日志只记长度（响应含密码）。
+    private static async Task<string?> GetAsync(string url, bool logBody = true)
     {
         try
         {
@@ -327,7 +327,7 @@ public sealed class TournamentService
             if (!string.IsNullOrWhiteSpace(tk)) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tk);
             using HttpResponseMessage resp = await Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
             string body = await resp.Content.ReadAsStringAsync();
-            Diag($"GET {(int)resp.StatusCode} tok={(string.IsNullOrWhiteSpace(tk) ? "no" : "yes")} {url} <- {Trunc(body)}");
+            Diag($"GET {(int)resp.StatusCode} tok={(string.IsNullOrWhiteSpace(tk) ? "no" : "yes")} {url} <- {(logBody ? Trunc(body) : body.Length + " chars")}");
             if (!resp.IsSuccessStatusCode) return null;
             return string.IsNullOrWhiteSpace(body) ? null : body;
         }

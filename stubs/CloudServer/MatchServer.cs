@@ -78,7 +78,7 @@ public static class MatchServer
             g.Point(side, 1);
             g.ScoreLog.Add(side);
             int hi = Math.Max(g.ScoreA, g.ScoreB), lo = Math.Min(g.ScoreA, g.ScoreB);
-            if (hi < t.TargetScore || (t.WinBy2 && hi - lo < 2)) return new { ok = true, matchup = Matchup(t, c, g) };
+            if (hi < t.TargetScore || (t.WinBy2 && hi - lo < 2)) return new { ok = true, matchup = Matchup(t, c, g), match_end = false };
             g.Status = "end_prompt";
             return new { ok = true, matchup = Matchup(t, c, g), match_end = new { winner = g.ScoreA > g.ScoreB ? "A" : "B" } };
         });
@@ -181,7 +181,7 @@ public static class MatchServer
             status = g.Status, team_a_name = g.TeamA.Name, team_b_name = g.TeamB.Name,
             left_team = g.LeftTeam, right_team = g.RightTeam,
             left_team_name = g.Of(g.LeftTeam).Name, right_team_name = g.Of(g.RightTeam).Name,
-            score_left = g.ScoreLeft, score_right = g.ScoreRight, server_id = g.ServerId,
+            score_left = g.ScoreLeft, score_right = g.ScoreRight, score_a = g.ScoreA, score_b = g.ScoreB, server_id = g.ServerId,
             target_score = t.TargetScore, win_by_2 = t.WinBy2, swap_sides = t.SwapSides, swap_threshold = t.SwapThreshold,
             hl_count = g.HlCount, score_log = g.ScoreLog,
             war = new { total = c.Games.Count, wa = c.Games.Count(x => x.Winner == "A"), wb = c.Games.Count(x => x.Winner == "B") },

@@ -100,6 +100,7 @@ public sealed class MatchServerTests : IDisposable
         Assert.True(sw.Ok);
         var s = sw.Snapshot!;
         Assert.Equal((1, 2, "B", "A"), (s.ScoreLeft, s.ScoreRight, s.LeftTeam, s.RightTeam));
+        Assert.Equal((2, 1), (s.ScoreA, s.ScoreB));
         Assert.Equal(("吴芳", "王强", "孙浩", "张伟"), (s.TL.Name, s.BL.Name, s.TR.Name, s.BR.Name));
         Assert.Equal("left", s.ServerSide);
         Assert.Equal(1, s.HighlightCount);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using JudgeMonitor.Services;
@@ -97,6 +99,17 @@ public sealed class RecorderCloudTests : IDisposable
             await Until(() => st.S124.Err != "", 3);
             Assert.Equal(("返回非 ok", "返回非 ok"), (st.S122.Err, st.S124.Err));
         }
+
+        // An endpoint that takes the connection but never answers: the 8 s client timeout.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        _env.Cfg.RecUploadBase = "http://" + silent.LocalEndpoint;
+        using (var st = new CloudStatusService())
+        {
+            await Until(() => st.S122.Err != "", 12);
+            Assert.Equal(("超时", false), (st.S122.Err, st.S122.Online));
+        }
+        silent.Stop();
     }
 
     [Fact]
@@ -127,6 +140,32 @@ public sealed class RecorderCloudTests : IDisposable
         await Task.Delay(700);
         Assert.Equal(2, up.SegCount);
         Assert.False(File.Exists(Path.Combine(room, "2.mp4")));
+    }
+
+    [Fact]
+    public async Task Uploader_DisposeWaitsForTheUploadInFlight()
+    {
+        using var slow = new HttpListener();
+        var url = "http://127.0.0.1:" + TestEnv.FreePort() + "/";
+        slow.Prefixes.Add(url);
+        slow.Start();
+        (_env.Cfg.RecUploadBase, _env.Cfg.RecToken, _env.Cfg.NetfrontUpload) = (url, Token, true);
+        var seg = Path.Combine(_env.Dir, "seg.mp4");
+        File.WriteAllText(seg, "segment bytes");
+        var up = new NetfrontUploader(() => "c1_test");
+        up.EnqueueSeg(1, seg);
+
+        static void Reply(HttpListenerContext c, string json)
+        {
+            c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(json));
+            c.Response.Close();
+        }
+        // /rooms gets no room; the segment's ok comes 300 ms after Dispose has begun.
+        HttpListenerContext ctx;
+        while ((ctx = await slow.GetContextAsync()).Request.Url!.AbsolutePath != "/live_seg") Reply(ctx, "{\"rooms\":[]}");
+        _ = Task.Delay(300).ContinueWith(_ => Reply(ctx, "{\"ok\":true}"));
+        up.Dispose();
+        Assert.Equal(1, up.SegCount);
     }
 
     [Fact]

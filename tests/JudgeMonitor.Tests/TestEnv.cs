@@ -18,8 +18,9 @@ public sealed class TestEnv : IDisposable
     public TestEnv()
     {
         Directory.CreateDirectory(Dir);
-        // LocalApplicationData (startup.log) also goes below the temp folder, never the user's home.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
+        // LocalApplicationData (startup.log) also goes below the temp folder, never the user's home;
+        // it must exist, or GetFolderPath gives "" and the log lands in the working folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Dir, "data")).FullName);
         Cfg = AppConfig.Load(Path.Combine(Dir, "config.json"));
         Cfg.RecvRoot = Path.Combine(Dir, "recv");
         Cfg.BeaconAddress = "127.0.0.1";

@@ -63,6 +63,7 @@ public sealed class VenueApiTests : IDisposable
         await Start();
         // The finished NS-AUT is left out of the group's list, not of the venue's.
         Assert.Equal(new[] { "NS2026" }, (await TournamentService.MatchesInGroupAsync("11"))!.Select(m => m.Code));
+        Assert.Equal(new[] { "FT2026" }, (await TournamentService.MatchesInGroupAsync("21"))!.Select(m => m.Code));   // pending
         Assert.Equal(new[] { "NS2026", "NS-AUT" }, (await TournamentService.MatchesInVenueAsync("1"))!.Select(m => m.Code));
 
         var info = await TournamentService.ResolveAsync("NS2026");
@@ -77,5 +78,6 @@ public sealed class VenueApiTests : IDisposable
         Assert.True(await TournamentService.VerifyPasswordAsync("NS2026", "8888"));
         Assert.False(await TournamentService.VerifyPasswordAsync("NS2026", "1234"));
         Assert.True(await TournamentService.VerifyPasswordAsync("FT2026", "anything"));   // no password set
+        Assert.DoesNotContain("8888", File.ReadAllText(Path.Combine(_env.Dir, "data", "裁判监控", "startup.log")));
     }
 }
