@@ -26,6 +26,10 @@ public sealed class CameraCapture : IDisposable
     /// TryReadBgra.
     /// </summary>
     private VideoCapture? _cap;
+    /// <summary>
+    /// Held around every read and by Close, so the capture is never released during a read.
+    /// </summary>
+    private readonly object _capLock = new();
     private readonly Mat _frame = new();
     /// <summary>
     /// Reused resize target. onMat only ever receives a clone, so the next frame can overwrite this
@@ -63,6 +67,7 @@ public sealed class CameraCapture : IDisposable
             // exception leaves the list empty or partial instead of throwing.
             var devices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
             for (int i = 0; i < devices.Length; i++) list.Add(new CameraDevice(i, devices[i].Name));
+            foreach (var d in devices) d.Dispose();
         }
         catch { }
         return list;
@@ -114,10 +119,10 @@ public sealed class CameraCapture : IDisposable
                     _tfps = TargetFps;   // 失败/超时：降级为初始化兜底
                     if (result == ForceResult.TimedOut)
                     {
-                        // 驱动卡死：卡着的实例整路废弃，在独立线程里重建
-                        try { cap.Release(); } catch { }
-                        try { cap.Dispose(); } catch { }
-                        // The hung instance is never touched again. A fresh capture on the same
+                        // 驱动卡死：卡着的实例整路废弃（设置线程出了驱动后才在后台释放），在独立线程里重建
+                        var hung = cap;
+                        new Thread(() => { lock (hung) { try { hung.Release(); } catch { } try { hung.Dispose(); } catch { } } }) { IsBackground = true, Name = "CamReleaseHung" }.Start();
+                        // The hung instance is not used again here. A fresh capture on the same
                         // index opens with driver defaults, and failure leaves the camera closed.
                         var (cap2, ow2, oh2) = TryReopenNative(index, ReopenTimeoutMs);
                         if (cap2 is null) { _cap = null; return false; }
@@ -171,6 +176,8 @@ public sealed class CameraCapture : IDisposable
         {
             try
             {
+                // Held until this thread leaves the driver; a timed-out caller releases cap under it.
+                Monitor.Enter(cap);
                 // A failed FourCC set is swallowed on its own, so width, height and rate are still
                 // requested.
                 try { cap.Set(VideoCaptureProperties.FourCC, FourCC.MJPG); } catch { }
@@ -186,7 +193,7 @@ public sealed class CameraCapture : IDisposable
                 if (!probe.Empty() && w == tw && h == th) { outW = w; outH = h; result = ForceResult.Applied; }
             }
             catch { result = ForceResult.Rejected; }
-            finally { done.Set(); }
+            finally { if (Monitor.IsEntered(cap)) Monitor.Exit(cap); done.Set(); }
         }) { IsBackground = true, Name = "CamForceSet" };
         t.Start();
         // On timeout the thread is abandoned and nothing it sets later is read.
@@ -258,7 +265,7 @@ public sealed class CameraCapture : IDisposable
             using var bgr = new Mat();
             // The frame is taken at native capture size, without the Width/Height scaling RunAsync
             // applies.
-            _cap.Read(bgr);
+            lock (_capLock) { if (_cap is null) return false; _cap.Read(bgr); }
             if (bgr.Empty()) return false;
             using var bgra = new Mat();
             Cv2.CvtColor(bgr, bgra, ColorConversionCodes.BGR2BGRA);
@@ -280,9 +287,9 @@ public sealed class CameraCapture : IDisposable
             using var bgr = new Mat();
             using var bgra = new Mat();
             // The loop ends on cancellation, or once Close nulls _cap and IsOpen turns false.
-            while (!ct.IsCancellationRequested && IsOpen)
+            while (!ct.IsCancellationRequested)
             {
-                _cap!.Read(bgr);
+                lock (_capLock) { if (!IsOpen) break; _cap!.Read(bgr); }
                 // Empty reads do not refresh the timestamp, so a stalled signal shows up in
                 // LastFrameAt.
                 if (bgr.Empty()) { await Task.Delay(100, ct).ConfigureAwait(false); continue; }
@@ -319,9 +326,12 @@ public sealed class CameraCapture : IDisposable
 
     public void Close()
     {
-        try { _cap?.Release(); } catch { }
-        try { _cap?.Dispose(); } catch { }
-        _cap = null;
+        lock (_capLock)
+        {
+            try { _cap?.Release(); } catch { }
+            try { _cap?.Dispose(); } catch { }
+            _cap = null;
+        }
     }
 
     public void Dispose()

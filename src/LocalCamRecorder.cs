@@ -53,9 +53,10 @@ public sealed class LocalCamRecorder : IDisposable
     public void Add(Mat frame)
     {
         if (_cts.IsCancellationRequested || _writeFailed) { frame.Dispose(); return; }
-        // TryAdd never blocks. A frame that cannot be queued is disposed here because ownership
-        // stays with this method.
-        if (!_queue.TryAdd(frame)) frame.Dispose();
+        // TryAdd never blocks. A frame that cannot be queued, also once Dispose has closed the
+        // queue, is disposed here because ownership stays with this method.
+        try { if (!_queue.TryAdd(frame)) frame.Dispose(); }
+        catch (InvalidOperationException) { frame.Dispose(); }
     }
 
     private void Loop(CancellationToken ct)
@@ -72,7 +73,7 @@ public sealed class LocalCamRecorder : IDisposable
                     // Starts a new slice when none is open or the current one has run past
                     // _sliceEnd.
                     if (_wtr is null || DateTime.Now > _sliceEnd) { CloseWriter(); OpenWriter(); }
-                    _wtr?.Write(f);   // 须为 Mat.Clone()，否则写错尺寸/通道
+                    lock (_wlock) _wtr?.Write(f);   // 须为 Mat.Clone()，否则写错尺寸/通道
                 }
             }
             catch (OperationCanceledException) { break; }
@@ -150,9 +151,13 @@ public sealed class LocalCamRecorder : IDisposable
     {
         try { _cts.Cancel(); } catch { }
         try { _queue.CompleteAdding(); } catch { }
-        // Waits at most 2.5 s for the loop, then closes the writer regardless.
+        // Waits at most 2.5 s for the loop, then closes the writer regardless; a write in progress
+        // holds the lock, so the writer is not released under it.
         try { _task.Wait(2500); } catch { }
         CloseWriter();
+        // Frames still queued are released with the queue.
+        try { while (_queue.TryTake(out var left)) left.Dispose(); } catch { }
+        try { _queue.Dispose(); } catch { }
         try { _cts.Dispose(); } catch { }
     }
 }

@@ -108,11 +108,12 @@ public static class ReplayClipper
                     {
                         using var cap = new VideoCapture(seg, VideoCaptureAPIs.ANY);
                         if (!cap.IsOpened()) continue;
-                        // Frames are written as read, at the size taken from the first segment,
-                        // and a file's first empty frame ends it.
+                        // Frames are written at the size taken from the first segment, scaled when
+                        // they differ, and a file's first empty frame ends it.
                         while (cap.Read(mat))
                         {
                             if (mat.Empty()) break;
+                            if (mat.Width != width || mat.Height != height) Cv2.Resize(mat, mat, new OpenCvSharp.Size(width, height));
                             writer.Write(mat);
                             frames++;
                         }
@@ -121,6 +122,8 @@ public static class ReplayClipper
                 }
             }
 
+            // No frame read from any segment: the empty file is no clip.
+            if (frames == 0) { try { File.Delete(outPath); } catch { } log?.Invoke("回放片段保存失败：没有读到任何帧"); return null; }
             log?.Invoke($"回放已保存 {outPath}（{frames} 帧 {width}x{height}）");
             return outPath;
         }

@@ -109,16 +109,17 @@ public sealed class CameraRenderer : IDisposable
                 _noFrameReported = true;
                 Error?.Invoke($"摄像头无信号（{NoFrameSeconds} 秒无画面）\n检查：信号源是否开机 / 设备是否被其他程序占用");
             }
-            if (_pending is null || _wb is null) return;
+            var pending = _pending;
+            if (pending is null || _wb is null) return;
             try
             {
                 _wb.Lock();
-                _wb.WritePixels(new Int32Rect(0, 0, _wb.PixelWidth, _wb.PixelHeight), _pending, _pendingStride, 0);
-                _wb.Unlock();
+                try { _wb.WritePixels(new Int32Rect(0, 0, _wb.PixelWidth, _wb.PixelHeight), pending, _pendingStride, 0); }
+                finally { _wb.Unlock(); }
             }
             catch { /* 渲染异常忽略，下一帧继续 */ }
-            // Cleared after writing so an unchanged buffer is not copied again.
-            _pending = null;
+            // Cleared after writing so an unchanged buffer is not copied again; a newer one stays.
+            Interlocked.CompareExchange(ref _pending, null, pending);
         };
         _timer.Start();
 
@@ -129,9 +130,10 @@ public sealed class CameraRenderer : IDisposable
             if (_wantJpeg) { _wantJpeg = false; try { Cv2.ImEncode(".jpg", mat, out var jb, new[]{(int)ImwriteFlags.JpegQuality,55}); JpegReady?.Invoke(jb); } catch {} }
             // This callback owns the cloned Mat, so it disposes it whenever the recorder does not
             // take it.
-            if (_rec is null || _rec.Failed) { mat.Dispose(); return; }   // 录像起不来/写挂了都停：不排队
-            _rec.Add(mat);
-        }, default).ContinueWith(_ => Error?.Invoke("采集中断"), TaskScheduler.Default);
+            var rec = _rec;   // Stop may clear _rec meanwhile
+            if (rec is null || rec.Failed) { mat.Dispose(); return; }   // 录像起不来/写挂了都停：不排队
+            rec.Add(mat);
+        }, default).ContinueWith(_ => Error?.Invoke("采集中断"), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
     }
 
     public void StartRecording(string root, string court, int camNo)

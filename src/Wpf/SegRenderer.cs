@@ -108,9 +108,11 @@ public sealed class SegRenderer : IDisposable
     {
         Path = path;
         _getLatest = getLatest;
-        // A fresh token source on every Open; the loop only stops when this token is cancelled.
-        _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => LoopAsync(_cts.Token));
+        // A fresh token source on every Open; the loop only stops when this token is cancelled, so
+        // the previous Open's loop is cancelled first.
+        try { _cts?.Cancel(); } catch { }
+        var cts = _cts = new CancellationTokenSource();
+        _loop = Task.Run(() => LoopAsync(cts.Token));
     }
 
     /// <summary>目标 Image（须在 UI 线程调用）。</summary>
@@ -130,19 +132,20 @@ public sealed class SegRenderer : IDisposable
     private void Flush()
     {
         // Nothing new since the last tick, or no bitmap yet: the screen keeps the previous frame.
-        if (_pending == null || _wb == null) return;
+        var pending = _pending;
+        if (pending == null || _wb == null) return;
         try
         {
             _wb.Lock();
             // Writes the whole bitmap from the pending buffer, with a stride of width × 4 for
             // BGRA.
-            _wb.WritePixels(new Int32Rect(0, 0, _wb.PixelWidth, _wb.PixelHeight), _pending, _pendingStride, 0);
-            _wb.Unlock();
+            try { _wb.WritePixels(new Int32Rect(0, 0, _wb.PixelWidth, _wb.PixelHeight), pending, _pendingStride, 0); }
+            finally { _wb.Unlock(); }
         }
         catch { /* 切源瞬间 WriteableBitmap 可能尺寸失配，忽略一帧 */ }
         // Clearing the pending buffer means each decoded frame is copied to the screen at most
-        // once.
-        _pending = null;
+        // once; a frame published meanwhile stays for the next tick.
+        Interlocked.CompareExchange(ref _pending, null, pending);
     }
 
     // ---------- 解码线程：节流 + 取最新帧 ----------
@@ -308,6 +311,9 @@ public sealed class SegRenderer : IDisposable
                         // Waits under 5 ms only yield rather than sleep.
                         if (wait >= 5) await Task.Delay(wait, ct).ConfigureAwait(false);
                         else await Task.Yield();
+                        // Under the cap, frames already past due are skipped (Grab only, no
+                        // conversion), so playback keeps the source's real-time pace.
+                        while (!ct.IsCancellationRequested && (played + 1) * (1000.0 / srcFps) <= sw.Elapsed.TotalMilliseconds && cap.Grab()) played++;
                     }
                 }
                 // Remembered so that the next pass runs the freshness check before replaying the

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the DirectShowLib package (not served by the registry). It holds only what
- * CameraCapture calls: DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice) and Name. On
+ * CameraCapture calls: DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice), Name and Dispose. On
  * Linux it lists this machine's video input devices from /sys/class/video4linux, in index order;
  * elsewhere, or with no such device, the list is empty.
  */
@@ -16,11 +16,14 @@ public static class FilterCategory
     public static readonly Guid VideoInputDevice = new("860BB310-5D01-11D0-BD3B-00A0C911CE86");
 }
 
-public sealed class DsDevice
+public sealed class DsDevice : IDisposable
 {
     private DsDevice(string name) { Name = name; }
 
     public string Name { get; }
+
+    /// <summary>Holds no native moniker here, so there is nothing to release.</summary>
+    public void Dispose() { }
 
     public static DsDevice[] GetDevicesOfCat(Guid category)
     {
