@@ -231,7 +231,7 @@ public sealed class LiverecReceiver : IDisposable
     }
 
     private const byte CR = (byte)'\r', LF = (byte)'\n', DASH = (byte)'-';
-    private static readonly byte[] CrlfCrfc = { (byte)'\r', (byte)'\n', (byte)'\r', (byte)'\n' };
+    private static readonly byte[] CrlfCrlf = { CR, LF, CR, LF };
 
     private async Task HandleAsync(HttpListenerContext ctx)
     {
@@ -431,8 +431,8 @@ public sealed class LiverecReceiver : IDisposable
         int myCam = 0;
         lock (_stateLock)
         {
-            foreach (var o in _owners) if (o.Value == dev) { var m = System.Text.RegularExpressions.Regex.Match(o.Key, @"cam(\d+)$"); if (m.Success) { myCam = int.Parse(m.Groups[1].Value); break; } }
-            if (myCam == 0) foreach (var r in _reserves) if (r.Value.Dev == dev) { var m = System.Text.RegularExpressions.Regex.Match(r.Key, @":(\d+)$"); if (m.Success) { myCam = int.Parse(m.Groups[1].Value); break; } }
+            foreach (var o in _owners) if (o.Value == dev) { var m = Regex.Match(o.Key, @"cam(\d+)$"); if (m.Success) { myCam = int.Parse(m.Groups[1].Value); break; } }
+            if (myCam == 0) foreach (var r in _reserves) if (r.Value.Dev == dev) { var m = Regex.Match(r.Key, @":(\d+)$"); if (m.Success) { myCam = int.Parse(m.Groups[1].Value); break; } }
         }
         await WriteJsonAsync(ctx, 200, $"{{\"ok\":true,\"reset\":{_resetSeq},\"myCam\":{myCam}}}").ConfigureAwait(false);
     }
@@ -545,7 +545,7 @@ public sealed class LiverecReceiver : IDisposable
         IPAddress? best = null;
         try
         {
-            foreach (var addr in Dns_GetHostAddresses())
+            foreach (var addr in HostAddresses())
             {
                 if (addr.AddressFamily != AddressFamily.InterNetwork) continue;
                 var b = addr.GetAddressBytes();
@@ -561,7 +561,7 @@ public sealed class LiverecReceiver : IDisposable
         return best;
     }
 
-    private static IPAddress[] Dns_GetHostAddresses() =>
+    private static IPAddress[] HostAddresses() =>
         System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
 
     private static int Num(Dictionary<string, string> f, string key)
@@ -616,10 +616,10 @@ public sealed class LiverecReceiver : IDisposable
                 int end = next < 0 ? body.Length : next;
                 if (end - pos >= 2 && body[end - 2] == CR && body[end - 1] == LF) end -= 2;
 
-                int headerEnd = IndexOf(body, CrlfCrfc, pos);
+                int headerEnd = IndexOf(body, CrlfCrlf, pos);
                 if (headerEnd < 0) headerEnd = pos;
                 string header = Encoding.ASCII.GetString(body, pos, Math.Max(0, headerEnd - pos));
-                int dataStart = headerEnd < 0 ? end : Math.Min(headerEnd + 4, end);
+                int dataStart = headerEnd < 0 ? end : Math.Min(headerEnd + CrlfCrlf.Length, end);
                 var data = new byte[Math.Max(0, end - dataStart)];
                 Array.Copy(body, dataStart, data, 0, data.Length);
 
