@@ -211,7 +211,7 @@ namespace JudgeMonitor.Services
                         // Only an explicit ok:false marks a business failure. A missing ok counts
                         // as success.
                         if (rt.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.False) biz = false;
-                        if (rt.TryGetProperty("error", out var er0)) er = ToStr(er0);
+                        if (rt.TryGetProperty("error", out var errEl)) er = ToStr(errEl);
                         if (rt.TryGetProperty("hl_count", out var hlEl) && hlEl.ValueKind == JsonValueKind.Number) hl = hlEl.GetInt32();
                         if (resp.IsSuccessStatusCode && biz)
                         {
@@ -503,18 +503,17 @@ namespace JudgeMonitor.Services
                 // so recorder calls can send it back with its type unchanged.
                 snap.TournamentId = Str(root, "tournament_id", "tid", "tournamentId");
                 snap.TournamentIdRaw = Raw(root, "tournament_id", "tid", "tournamentId");   // JSON 原样值，回写不改类型
-                var tn_   = Text(root, "tournament_name");
-                var cou_  = Num(root, "court");
-                var gNo   = Num(root, "match_no");
+                var tournamentName = Text(root, "tournament_name");
+                var court = Num(root, "court");
+                var matchNo = Num(root, "match_no");
                 // A composed title needs both a name and a positive court number. For example,
                 // name Open, court 3 and match_no 2 give Open · 3号场 · 第2局. Otherwise the name
                 // alone is used, then title or match_title, then an empty string.
-                snap.Title = !string.IsNullOrWhiteSpace(tn_) && cou_ > 0
-                    ? $"{tn_} · {cou_}号场 · 第{gNo}局"
-                    : (tn_ ?? Text(root, "title", "match_title") ?? "");
-                int mn = Num(root, "match_no");
+                snap.Title = !string.IsNullOrWhiteSpace(tournamentName) && court > 0
+                    ? $"{tournamentName} · {court}号场 · 第{matchNo}局"
+                    : (tournamentName ?? Text(root, "title", "match_title") ?? "");
                 // A match_no that is missing, zero or non-numeric shows as a dash.
-                snap.MatchNo = mn > 0 ? mn.ToString() : "-";
+                snap.MatchNo = matchNo > 0 ? matchNo.ToString() : "-";
                 snap.Status = Text(root, "status") ?? "";
                 // The server's status_text wins; otherwise StatusText maps the code.
                 snap.StatusText = Text(root, "status_text") ?? StatusText(snap.Status);
