@@ -80,7 +80,7 @@ public sealed class CloudRelayFetcher : IDisposable
                 if (!_chans.ContainsKey(key)) { _order.Add(key); added = true; }
                 // LatestFile is carried over from the existing entry, so a snapshot never replaces
                 // the segment path set by SaveSegment; only UpdatedAt moves forward.
-                _chans[key] = new ChanState { Key = key, Label = "云 · cam" + cam + " · " + court + "号场", LatestFile = _chans.TryGetValue(key, out var ex0) ? ex0.LatestFile : "", UpdatedAt = DateTime.UtcNow };
+                _chans[key] = new ChanState { Key = key, Label = "云 · cam" + cam + " · " + court + "号场", LatestFile = _chans.TryGetValue(key, out var old) ? old.LatestFile : "", UpdatedAt = DateTime.UtcNow };
                 _shots[key] = local;
                 _shotName[key] = nm;
             }
@@ -135,18 +135,18 @@ public sealed class CloudRelayFetcher : IDisposable
       {
         // Returns null rather than throwing when baseUrl is blank, when the court is not a
         // positive integer, or when any exception occurs during setup.
-        if (string.IsNullOrWhiteSpace(baseUrl) == true) { Log("baseUrl 为空"); return null; }
-        if (int.TryParse(courtStr, out int c0) == false || c0 <= 0) { Log("courtStr 解析失败: " + courtStr); return null; }
-        string root = string.IsNullOrWhiteSpace(rootDir) == true ? @"D:\裁判录像" : rootDir;
+        if (string.IsNullOrWhiteSpace(baseUrl)) { Log("baseUrl 为空"); return null; }
+        if (!int.TryParse(courtStr, out int court) || court <= 0) { Log("courtStr 解析失败: " + courtStr); return null; }
+        string root = string.IsNullOrWhiteSpace(rootDir) ? @"D:\裁判录像" : rootDir;
         Directory.CreateDirectory(Path.Combine(root, ".cloud"));
         // Trailing slashes are trimmed so that _base + "/recorder/..." never yields a double
         // slash; a null token becomes empty.
-        var f = new CloudRelayFetcher { _base = baseUrl.TrimEnd('/'), _token = token ?? "", _root = root, _court = c0 };
+        var f = new CloudRelayFetcher { _base = baseUrl.TrimEnd('/'), _token = token ?? "", _root = root, _court = court };
         // Set before the loop starts, because HttpClient rejects Timeout changes once it has sent
         // a request.
         f._http.Timeout = TimeSpan.FromSeconds(10);
         f._loop = Task.Run(() => f.LoopAsync(f._cts.Token));
-        Log("启动 court=" + c0 + " root=" + root);
+        Log("启动 court=" + court + " root=" + root);
         return f;
       }
       catch (Exception ex) { Log("Start 异常: " + ex); return null; }
@@ -190,7 +190,7 @@ public sealed class CloudRelayFetcher : IDisposable
 
     private async Task LoopAsync(CancellationToken ct)
     {
-        while (ct.IsCancellationRequested == false)
+        while (!ct.IsCancellationRequested)
         {
             // A failing tick stores LastError and retries after 2 s; cancellation during any await
             // ends the loop.
@@ -200,7 +200,7 @@ public sealed class CloudRelayFetcher : IDisposable
                 bool idle = active.Count == 0;
                 // Active passes always log. Idle passes log on the first and then every tenth,
                 // because the || short-circuit increments _idleTicks only while idle.
-                if (idle == false || (_idleTicks++ % IdlePollSec) == 0)
+                if (!idle || (_idleTicks++ % IdlePollSec) == 0)
                 {
                     Log("loop tick court=" + _court + " active=[" + string.Join(",", active) + "]");
                 }
@@ -211,7 +211,7 @@ public sealed class CloudRelayFetcher : IDisposable
                 // entry; its files stay on disk.
                 PruneChannels(active);
                 // Waits 10 s when nothing is active and 2 s otherwise.
-                await Task.Delay((idle == true ? IdlePollSec : PollSec) * 1000, ct).ConfigureAwait(false);
+                await Task.Delay((idle ? IdlePollSec : PollSec) * 1000, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex) { LastError = ex.Message; Log("[cloud] 轮询异常 " + ex); try { await Task.Delay(2000, ct).ConfigureAwait(false); } catch { break; } }
@@ -226,7 +226,7 @@ public sealed class CloudRelayFetcher : IDisposable
         Log("ports status=" + (int)resp.StatusCode);
         // A non-success status gives an empty list, which LoopAsync treats as idle and which makes
         // PruneChannels drop every channel.
-        if (resp.IsSuccessStatusCode == false) { LastError = "ports " + (int)resp.StatusCode; return new List<int>(); }
+        if (!resp.IsSuccessStatusCode) { LastError = "ports " + (int)resp.StatusCode; return new List<int>(); }
         string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
         Log("ports body=" + body);
         // Reads the "active" array by pattern; entries that do not parse as integers are skipped,
@@ -247,13 +247,13 @@ public sealed class CloudRelayFetcher : IDisposable
         Log("GET " + Redact(metaUrl));
         using var metaResp = await _http.GetAsync(metaUrl, ct).ConfigureAwait(false);
         Log("meta status=" + (int)metaResp.StatusCode);
-        if (metaResp.IsSuccessStatusCode == false) { LastError = "meta " + (int)metaResp.StatusCode; return; }
+        if (!metaResp.IsSuccessStatusCode) { LastError = "meta " + (int)metaResp.StatusCode; return; }
         string meta = await metaResp.Content.ReadAsStringAsync().ConfigureAwait(false);
         Log("meta body=" + meta);
         // Only the first "seq" number is used; a value outside int range makes int.Parse throw,
         // and LoopAsync catches that.
         var mm = Regex.Match(meta, "\"seq\"\\s*:\\s*(-?\\d+)");
-        if (mm.Success == false) return;
+        if (!mm.Success) return;
         int seq = int.Parse(mm.Groups[1].Value);
         int last;
         // A key with no entry reads as 0, so a first seq of 0 or below is skipped. With last 5, a
@@ -265,11 +265,11 @@ public sealed class CloudRelayFetcher : IDisposable
         Log("GET " + Redact(dlUrl));
         using var dlResp = await _http.GetAsync(dlUrl, ct).ConfigureAwait(false);
         Log("seg status=" + (int)dlResp.StatusCode);
-        if (dlResp.IsSuccessStatusCode == false) { LastError = "seg " + (int)dlResp.StatusCode; return; }
+        if (!dlResp.IsSuccessStatusCode) { LastError = "seg " + (int)dlResp.StatusCode; return; }
         var bytes = await dlResp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
         Log("seg bytes=" + bytes.Length);
         if (bytes.Length == 0) return;
-        if (SaveSegment(key, court, cam, bytes) == false) return;
+        if (!SaveSegment(key, court, cam, bytes)) return;
         // The seq is stored only after a non-empty download has been written by SaveSegment, so a
         // failed request or write is tried again on the next tick.
         lock (_lock) { _lastSeq[key] = seq; }
@@ -290,7 +290,7 @@ public sealed class CloudRelayFetcher : IDisposable
             File.WriteAllBytes(file, data);
             lock (_lock)
             {
-                if (_chans.ContainsKey(key) == false) _order.Add(key);
+                if (!_chans.ContainsKey(key)) _order.Add(key);
                 // Unlike a snapshot, a saved segment sets LatestFile to the new path.
                 _chans[key] = new ChanState { Key = key, Label = "云 · cam" + cam + " · " + court + "号场", LatestFile = file, UpdatedAt = DateTime.UtcNow };
             }
@@ -324,7 +324,7 @@ public sealed class CloudRelayFetcher : IDisposable
         {
             // Iterates a copy because entries are removed from _order inside the loop.
             foreach (var key in _order.ToArray())
-                if (want.Contains(key) == false) { _chans.Remove(key); _order.Remove(key); _lastSeq.Remove(key); changed = true; }
+                if (!want.Contains(key)) { _chans.Remove(key); _order.Remove(key); _lastSeq.Remove(key); changed = true; }
         }
         if (changed) ChannelChanged?.Invoke();
     }
@@ -350,7 +350,7 @@ public sealed class CloudRelayFetcher : IDisposable
         string path = Path.Combine(dir, "startup.log");
         // Past 4 MiB the log moves to startup.old.log, replacing the old one, so at most two files
         // exist.
-        try { var fi = new FileInfo(path); if (fi.Exists == true && fi.Length > 4L * 1024 * 1024) fi.MoveTo(Path.Combine(dir, "startup.old.log"), overwrite: true); } catch { }
+        try { var fi = new FileInfo(path); if (fi.Exists && fi.Length > 4L * 1024 * 1024) fi.MoveTo(Path.Combine(dir, "startup.old.log"), overwrite: true); } catch { }
         // Logging errors are swallowed so that a disk problem never reaches the polling loop.
         File.AppendAllText(path, DateTime.Now.ToString("HH:mm:ss") + " [cloud] " + s + "\n", System.Text.Encoding.UTF8);
       }

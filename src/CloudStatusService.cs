@@ -44,7 +44,7 @@ public sealed class CloudStatusService : IDisposable
     private async Task LoopAsync()
     {
         var ct = _cts.Token;
-        while (ct.IsCancellationRequested == false)
+        while (!ct.IsCancellationRequested)
         {
             try
             {
@@ -85,7 +85,7 @@ public sealed class CloudStatusService : IDisposable
         try
         {
             using var resp = await _http.GetAsync(url, ct).ConfigureAwait(false);
-            if (resp.IsSuccessStatusCode == false)
+            if (!resp.IsSuccessStatusCode)
             {
                 snap.Online = false;
                 snap.Err = "HTTP " + (int)resp.StatusCode;
@@ -96,19 +96,19 @@ public sealed class CloudStatusService : IDisposable
             var root = doc.RootElement;
             // The root must carry "ok": true; a non-boolean "ok" makes GetBoolean throw, and the
             // general catch then reports the exception type name.
-            if (root.TryGetProperty("ok", out var okEl) == false || okEl.GetBoolean() == false)
+            if (!root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
             {
                 snap.Online = false;
                 snap.Err = "返回非 ok";
                 return;
             }
-            snap.Cpu = D(root, "cpu");
-            snap.Mem = D(root, "mem");
-            snap.Load1 = D(root, "load1");
+            snap.Cpu = Num(root, "cpu");
+            snap.Mem = Num(root, "mem");
+            snap.Load1 = Num(root, "load1");
             // Counts are read as doubles and truncated, so 3.9 becomes 3; missing fields become 0.
-            snap.Cores = (int)D(root, "cores");
-            snap.ActiveJobs = (int)D(root, "active_jobs");
-            snap.MaxJobs = (int)D(root, "max_jobs");
+            snap.Cores = (int)Num(root, "cores");
+            snap.ActiveJobs = (int)Num(root, "active_jobs");
+            snap.MaxJobs = (int)Num(root, "max_jobs");
             snap.At = DateTime.Now;
             snap.Online = true;
             snap.Err = "";
@@ -124,7 +124,7 @@ public sealed class CloudStatusService : IDisposable
     /// <summary>
     /// Returns 0 when the field is missing or is not a JSON number, such as a quoted string.
     /// </summary>
-    private static double D(JsonElement root, string name)
+    private static double Num(JsonElement root, string name)
     {
         if (root.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Number)
             return el.GetDouble();

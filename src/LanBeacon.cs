@@ -45,8 +45,8 @@ public static class LanBeacon
     {
         // A second Start while running does nothing, so picking up a new address or name needs
         // Stop first.
-        if (Running == true) return;
-        _name = string.IsNullOrWhiteSpace(AppConfig.Current.RecvName) == true ? "裁判端" : AppConfig.Current.RecvName;
+        if (Running) return;
+        _name = string.IsNullOrWhiteSpace(AppConfig.Current.RecvName) ? "裁判端" : AppConfig.Current.RecvName;
         var ip = FirstLanIp();
         if (ip == null) return;       // 没有可用网卡，不广播
         try
@@ -80,7 +80,7 @@ public static class LanBeacon
         // fixed for the life of this loop.
         var body = "{\"role\":\"liverec-recv\",\"url\":\"http://" + ip + ":" + port + "\",\"port\":" + port + ",\"name\":" + JsonStr(_name) + ",\"v\":\"1\"}";
         byte[] payload = Encoding.UTF8.GetBytes(body);
-        while (ct.IsCancellationRequested == false)
+        while (!ct.IsCancellationRequested)
         {
             try
             {
@@ -103,9 +103,9 @@ public static class LanBeacon
             // The first pass returns the first usable private address, and the second accepts any
             // usable one, in the order DNS reports them.
             foreach (var a in all)
-                if (IsUsableLanIp(a, out var isPrivate) == true && isPrivate == true) return a;
+                if (IsUsableLanIp(a, out var isPrivate) && isPrivate) return a;
             foreach (var a in all)
-                if (IsUsableLanIp(a, out _) == true) return a;
+                if (IsUsableLanIp(a, out _)) return a;
             return null;
         }
         catch { return null; }
@@ -132,8 +132,7 @@ public static class LanBeacon
         if (b[0] == 100 && b[1] >= 64 && b[1] <= 127) return false;               // CGNAT
         // Example: 172.20.x.x is private, 172.32.x.x is usable but not private, and 100.70.x.x was
         // already rejected as CGNAT.
-        bool priv = (b[0] == 192 && b[1] == 168) || b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31);
-        isPrivate = priv;
+        isPrivate = (b[0] == 192 && b[1] == 168) || b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31);
         return true;
     }
 }
