@@ -121,14 +121,14 @@ namespace JudgeMonitor.Services
                 return "";
             foreach (var el in arr.EnumerateArray())
             {
-                if (!el.TryGetProperty("room", out var r0)) continue;
-                string room = r0.GetString() ?? "";      // 显式兜底
+                if (!el.TryGetProperty("room", out var roomEl)) continue;
+                string room = roomEl.GetString() ?? "";      // 显式兜底
                 if (room.Length == 0) continue;
-                if (el.TryGetProperty("ended", out var v7) && v7.ValueKind == JsonValueKind.True)
+                if (el.TryGetProperty("ended", out var endedEl) && endedEl.ValueKind == JsonValueKind.True)
                     continue;                            // 已标 ended，跳过
                 // A missing or non-numeric age counts as 9999 and is filtered out; age 120 passes,
                 // age 301 is skipped.
-                double age = (el.TryGetProperty("age", out var ev) && ev.ValueKind == JsonValueKind.Number) ? ev.GetDouble() : 9999;
+                double age = (el.TryGetProperty("age", out var ageEl) && ageEl.ValueKind == JsonValueKind.Number) ? ageEl.GetDouble() : 9999;
                 if (age > 300) continue;                 // 滤掉 5 分钟前的残留条目
                 // Entries are checked in server order, so the first one that has a name, is not
                 // ended and is at most 300 seconds old wins.
@@ -324,12 +324,12 @@ namespace JudgeMonitor.Services
         /// the error is the status code or the first 80 characters of the reply, and exceptions
         /// become their message.
         /// </summary>
-        private async Task<(bool ok, string err)> Post(string url, byte[]? body, string ct)
+        private async Task<(bool ok, string err)> Post(string url, byte[]? body, string contentType)
         {
             try
             {
                 using var content = new ByteArrayContent(body!);
-                content.Headers.TryAddWithoutValidation("Content-Type", ct);
+                content.Headers.TryAddWithoutValidation("Content-Type", contentType);
                 using var resp = await _http.PostAsync(url, content);
                 string txt = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode) return (false, $"HTTP {(int)resp.StatusCode}");
