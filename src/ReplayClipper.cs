@@ -8,12 +8,11 @@
 using System.IO;
 using System.Linq;
 using OpenCvSharp;
-using System.Collections.Concurrent;
 
 namespace JudgeMonitor.Services;
 
 /// <summary>
-/// 回放片段保存（方案B：段落回播）。
+/// 回放片段保存（段落回播）。
 /// 保存最近 N 秒的回播：复用已有分段拼接为单一 mp4，落盘到 RecordingClips/回放/。
 /// 按文件名排序取覆盖 N 秒的最近几段、重编码相连，输出 mp4。
 /// </summary>
@@ -43,10 +42,10 @@ public static class ReplayClipper
             if (segs.Length == 0) return null;
 
             // 子目录按 日期/场次/比赛/局 组织 → 一眼能找到属于哪一局（yyyyMMdd 排序）
-            var dateDir = string.IsNullOrWhiteSpace(matchNo) || matchNo == "-" ? "自由录制" : SafeName(matchNo);
+            var matchDir = string.IsNullOrWhiteSpace(matchNo) || matchNo == "-" ? "自由录制" : SafeName(matchNo);
             var no = string.IsNullOrWhiteSpace(gameNo) ? "1" : SafeName(gameNo);
             // Example: court "3", match "A/12" and game "" give root/回放/yyyyMMdd/3号场/A12/第1局.
-            var outDir = Path.Combine(root, "回放", DateTime.Now.ToString("yyyyMMdd"), SafeName(court) + "号场", dateDir, "第" + no + "局");
+            var outDir = Path.Combine(root, "回放", DateTime.Now.ToString("yyyyMMdd"), SafeName(court) + "号场", matchDir, "第" + no + "局");
             Directory.CreateDirectory(outDir);
             var ts = DateTime.Now.ToString("HHmmss");
             // Named by camTag and the time to the second, so two saves of one camera within the
