@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MySqlConnector;
-using JudgeMonitor.Services;
 
 namespace JudgeMonitor.Services
 {
