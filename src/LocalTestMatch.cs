@@ -370,12 +370,12 @@ public static class LocalTestMatch
             WinBy2 = f.WinBy2,
             HighlightCount = g.HlCount,
             ScoreLogCount = g.ScoreLog.Count,
-            TL = Pl(f, g.Tl),
-            BL = Pl(f, g.Bl),
-            TR = Pl(f, g.Tr),
-            BR = Pl(f, g.Br),
-            ServerSide = Side(g.ServerId, g.Tl, g.Bl) ? "left"
-                : Side(g.ServerId, g.Tr, g.Br) ? "right" : ""
+            TL = PlayerOf(f, g.Tl),
+            BL = PlayerOf(f, g.Bl),
+            TR = PlayerOf(f, g.Tr),
+            BR = PlayerOf(f, g.Br),
+            ServerSide = InSide(g.ServerId, g.Tl, g.Bl) ? "left"
+                : InSide(g.ServerId, g.Tr, g.Br) ? "right" : ""
         };
     }
 
@@ -391,7 +391,7 @@ public static class LocalTestMatch
     /// A slot whose key is missing from Players, or whose name is blank, gets the dash placeholder
     /// as its name.
     /// </summary>
-    private static PlayerInfo Pl(FileModel f, string id)
+    private static PlayerInfo PlayerOf(FileModel f, string id)
     {
         return new PlayerInfo
         {
@@ -440,7 +440,7 @@ public static class LocalTestMatch
     /// <summary>
     /// An empty server id matches neither side, which makes ServerSide "".
     /// </summary>
-    private static bool Side(string id, string a, string b)
+    private static bool InSide(string id, string a, string b)
     {
         return !string.IsNullOrEmpty(id) && (id == a || id == b);
     }
