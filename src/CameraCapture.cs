@@ -124,23 +124,23 @@ public sealed class CameraCapture : IDisposable
                         new Thread(() => { lock (hung) { try { hung.Release(); } catch { } try { hung.Dispose(); } catch { } } }) { IsBackground = true, Name = "CamReleaseHung" }.Start();
                         // The hung instance is not used again here. A fresh capture on the same
                         // index opens with driver defaults, and failure leaves the camera closed.
-                        var (cap2, ow2, oh2) = TryReopenNative(index, ReopenTimeoutMs);
-                        if (cap2 is null) { _cap = null; return false; }
-                        cap = cap2; w = ow2; h = oh2;
+                        var (reopened, rw, rh) = TryReopenNative(index, ReopenTimeoutMs);
+                        if (reopened is null) { _cap = null; return false; }
+                        cap = reopened; w = rw; h = rh;
                         _forceSet = false;   // 兜底值已由 TryReopenNative 重新打开生效
                     }
                 }
             }
             _cap = cap;
             // 宽大于目标时等比缩小
-            int tw2 = w, th2 = h;
+            int outW = w, outH = h;
             // Only wider frames shrink, keeping the ratio: 1280x720 with target 640 gives s=0.5,
             // so 640x360. Narrower frames keep their native size.
-            if (tw2 > _tw)
+            if (outW > _tw)
             {
-                double s = (double)_tw / tw2;
-                th2 = (int)(th2 * s);
-                tw2 = _tw;
+                double s = (double)_tw / outW;
+                outH = (int)(outH * s);
+                outW = _tw;
             }
             // cam_aspect：非空时把输出画面拉成该比例（"4:3"/"3:4"）
             double aspect = ParseAspect(AppConfig.Current.CamAspect);
@@ -148,11 +148,11 @@ public sealed class CameraCapture : IDisposable
             {
                 // The aspect overrides the scaled size and stretches the output: "4:3" gives
                 // 640x480 and "3:4" gives 360x480 with 640x480 targets.
-                if (aspect >= 1) { tw2 = _tw; th2 = (int)Math.Round(_tw / aspect); }
-                else { th2 = _th; tw2 = (int)Math.Round(_th * aspect); }
+                if (aspect >= 1) { outW = _tw; outH = (int)Math.Round(_tw / aspect); }
+                else { outH = _th; outW = (int)Math.Round(_th * aspect); }
             }
-            Width  = tw2;
-            Height = th2;
+            Width  = outW;
+            Height = outH;
             // Restarts the no-frame clock at open, so a watchdog does not fire on a stale time
             // from an earlier session.
             Interlocked.Exchange(ref _lastFrameTicks, DateTime.Now.Ticks);
@@ -296,18 +296,18 @@ public sealed class CameraCapture : IDisposable
 
                 Interlocked.Exchange(ref _lastFrameTicks, DateTime.Now.Ticks);
 
-                Mat rgb = bgr;
+                Mat frame = bgr;
                 // Resizes only when the native frame differs from the Width/Height computed in
                 // TryOpen.
                 if (bgr.Width != Width || bgr.Height != Height)
                 {
                     Cv2.Resize(bgr, _small, new OpenCvSharp.Size(Width, Height), interpolation: InterpolationFlags.Linear);
-                    rgb = _small;
+                    frame = _small;
                 }
 
                 if (WantDisplayFrames)
                 {
-                    Cv2.CvtColor(rgb, bgra, ColorConversionCodes.BGR2BGRA);
+                    Cv2.CvtColor(frame, bgra, ColorConversionCodes.BGR2BGRA);
                     int byteCount = checked((int)(bgra.Total() * bgra.ElemSize()));
                     var buf = new byte[byteCount];
                     Marshal.Copy(bgra.Data, buf, 0, byteCount);
@@ -315,7 +315,7 @@ public sealed class CameraCapture : IDisposable
                     onFrame(buf, bgra.Width * 4, Width);   // stride=BGRA 行字节数
                 }
                 // Each clone belongs to the receiver, which must dispose it.
-                onMat?.Invoke(rgb.Clone());
+                onMat?.Invoke(frame.Clone());
 
                 // The delay follows processing, so 15 fps waits 66 ms after each frame and the
                 // real rate comes in below target. Cancellation here ends the task.
