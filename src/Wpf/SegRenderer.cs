@@ -237,7 +237,7 @@ public sealed class SegRenderer : IDisposable
                             // MaxWidth, at quality 55; encoding and subscriber exceptions are
                             // swallowed.
                             try { Cv2.ImEncode(".jpg", frame, out var snapJpg, [(int)ImwriteFlags.JpegQuality, 55]);
-                                  var jh = JpegReady; jh?.Invoke(snapJpg); } catch { }
+                                  JpegReady?.Invoke(snapJpg); } catch { }
                         }
                         // If the byte count overflows int, the checked cast throws into the catch
                         // below, which ends this file.
@@ -300,10 +300,10 @@ public sealed class SegRenderer : IDisposable
                         // 3 and 50 ms elapsed, the wait is 3·33.3 − 50 ≈ 50 ms.
                         int wait = (int)(played * (1000.0 / srcFps) - wall);
                         // 把帧率压到 MaxDecodeFps：解码是每帧最贵那一段，这里压的是它
-                        double cap2 = MaxDecodeFps;
+                        double maxFps = MaxDecodeFps;
                         // With MaxDecodeFps 15 the minimum wait is 66 ms, which lifts the 50 ms
                         // above to 66. A value outside (0.5, 120] sets no minimum.
-                        int capFloorMs = cap2 > 0.5 && cap2 <= 120 ? (int)(1000.0 / cap2) : 0;
+                        int capFloorMs = maxFps > 0.5 && maxFps <= 120 ? (int)(1000.0 / maxFps) : 0;
                         if (wait < capFloorMs) wait = capFloorMs;
                         // No single wait is longer than 250 ms, so a change of Path or a
                         // cancellation is noticed quickly.
